@@ -6,7 +6,6 @@ using Jotunn.Utils;
 using Jotunn.Managers;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using BepInEx.Configuration;
 
 namespace BrickWalls
