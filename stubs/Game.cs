@@ -40,8 +40,8 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
-        public bool m_recover = true;
+        public int m_amount;
+        public bool m_recover;
     }
 }
 

@@ -63,7 +63,7 @@ namespace Jotunn.Configs
     public class RequirementConfig
     {
         public string Item { get; set; }
-        public int Amount { get; set; } = 1;
+        public int Amount { get; set; }
         public bool Recover { get; set; }
     }
 
@@ -73,7 +73,7 @@ namespace Jotunn.Configs
         public string Category { get; set; }
         public string CraftingStation { get; set; }
         public Sprite Icon { get; set; }
-        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
+        public RequirementConfig[] Requirements { get; set; }
     }
 
     public class VegetationConfig
