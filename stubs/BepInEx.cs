@@ -15,23 +15,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; }
 
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths
@@ -69,14 +61,9 @@ namespace BepInEx.Configuration
 {
     public class ConfigDescription
     {
-        public ConfigDescription(string description, object acceptableValues, params object[] tags)
-        {
-            Description = description;
-            Tags = tags;
-        }
+        public ConfigDescription(string description, object acceptableValues, params object[] tags) { Description = description; }
 
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public class ConfigEntry<T>

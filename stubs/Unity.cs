@@ -230,9 +230,7 @@ namespace UnityEngine
         public Transform Find(string name) => children.FirstOrDefault(child => child.gameObject.name == name);
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public static void print(object message) => Console.WriteLine(message);
     }
