@@ -140,7 +140,7 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(item => item.name == name);
 }
 
-/// <summary>The stand-in game: Start makes a fresh ObjectDB and prefab registry, then tells Jotunn.</summary>
+/// <summary>The stand-in game: Start makes a fresh ObjectDB and prefab registry (prefabs in the placeholder bundle's form), then tells Jotunn.</summary>
 public static class Game
 {
     private const string VanillaPrefabs = @"
@@ -161,9 +161,8 @@ public static class Game
 
     public static void Start()
     {
-        IEnumerable<string[]> lines = VanillaPrefabs.Split('\n').Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(words => words.Length > 0)
-            .Concat(Roofs.Select(roof => new[] { "GameObject", "darkwood_roof" + roof, "Piece", "New/MeshRenderer", "Worn/MeshRenderer", "Broken/MeshRenderer" }));
-        Prefabs = lines.Select(words => AssetBundle.Build(words[1], words.Skip(2))).ToDictionary(prefab => prefab.name);
+        string roofs = string.Join("\n", Roofs.Select(roof => $"GameObject darkwood_roof{roof} Piece New/MeshRenderer Worn/MeshRenderer Broken/MeshRenderer"));
+        Prefabs = new AssetBundle(VanillaPrefabs + "\n" + roofs).assets.Values.Cast<GameObject>().ToDictionary(prefab => prefab.name);
         new GameObject("_GameMain").AddComponent<ObjectDB>().m_items.AddRange(Prefabs.Values.Where(prefab => prefab.GetComponent<ItemDrop>() != null));
         ZoneManager.Instance.Vegetations.Clear();
         PrefabManager.RaiseVanillaPrefabsAvailable();

@@ -292,7 +292,7 @@ namespace UnityEngine
     /// </summary>
     public class AssetBundle : Object
     {
-        private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        internal readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
 
         internal AssetBundle(string text)
         {
@@ -306,7 +306,7 @@ namespace UnityEngine
         }
 
         /// <summary>A blank prefab: the parts named, and a blank material on each renderer.</summary>
-        internal static GameObject Build(string name, IEnumerable<string> parts)
+        private static GameObject Build(string name, IEnumerable<string> parts)
         {
             var prefab = new GameObject(name);
             foreach (string[] part in parts.Select(p => p.Split('/')))
