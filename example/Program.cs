@@ -35,8 +35,8 @@ foreach (var vegetation in ZoneManager.Instance.Vegetations)
         $"which drops {fractured.GetComponent<MineRock5>().m_dropItems.m_drops[0].m_item.name}");
 }
 
-Console.WriteLine("\nCharcoalKiln conversions:");
-foreach (var conversion in Game.Prefabs["CharcoalKiln"].GetComponent<Smelter>().m_conversion)
+Console.WriteLine("\ncharcoal_kiln conversions:");
+foreach (var conversion in Game.Prefabs["charcoal_kiln"].GetComponent<Smelter>().m_conversion)
 {
     Console.WriteLine($"  {conversion.m_from?.gameObject.name} -> {conversion.m_to?.gameObject.name}");
 }
@@ -61,8 +61,8 @@ foreach (string name in new[] { "ClayBrick_clay", "claywhite_arch", "clay_roof_4
     })));
 }
 
-Console.WriteLine("\nSmelting in a CharcoalKiln:");
-GameObject kiln = Object.Instantiate(Game.Prefabs["CharcoalKiln"], new Vector3(10, 0, 5), Quaternion.identity);
+Console.WriteLine("\nSmelting in a charcoal_kiln:");
+GameObject kiln = Object.Instantiate(Game.Prefabs["charcoal_kiln"], new Vector3(10, 0, 5), Quaternion.identity);
 foreach ((string ore, int stack) in new[] { ("item_clay", 20), ("item_claywhite", 7), ("CopperOre", 5) })
 {
     int before = Object.FindObjectsOfType<ItemDrop>().Length;

@@ -438,7 +438,7 @@ namespace BrickWalls
             {
                 FromItem = "item_" + name,
                 ToItem = "item_" + name + "_brick",
-                Station = "CharcoalKiln"
+                Station = "charcoal_kiln"
             };
             ItemManager.Instance.AddItemConversion(new CustomItemConversion(conversion));
         }

@@ -152,7 +152,7 @@ public static class Game
         GameObject vfx_RockDestroyed particles/MeshRenderer
         GameObject stone_arch Piece New/MeshRenderer Worn/MeshRenderer Broken/MeshRenderer
         GameObject piece_stonecutter Piece CraftingStation
-        GameObject CharcoalKiln Piece Smelter
+        GameObject charcoal_kiln Piece Smelter
         GameObject _HammerPieceTable PieceTable";
 
     private static readonly string[] Roofs = { "", "_45", "_icorner", "_icorner_45", "_ocorner", "_ocorner_45", "_top", "_top_45" };

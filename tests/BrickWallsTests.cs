@@ -112,7 +112,7 @@ public class BrickWallsTests : IDisposable
         Assert.NotNull(Shared("item_clay_brick").m_icons[0]);
         Assert.NotNull(Shared("item_claywhite_brick").m_icons[0]);
         Assert.Equal(new[] { "item_clay -> item_clay_brick", "item_claywhite -> item_claywhite_brick" },
-            Prefab("CharcoalKiln").GetComponent<Smelter>().m_conversion.Select(c => $"{c.m_from.gameObject.name} -> {c.m_to.gameObject.name}"));
+            Prefab("charcoal_kiln").GetComponent<Smelter>().m_conversion.Select(c => $"{c.m_from.gameObject.name} -> {c.m_to.gameObject.name}"));
     }
 
     [Fact]
@@ -183,7 +183,7 @@ public class BrickWallsTests : IDisposable
     public void KilnDropsTheMatchingBricksAtItsOutputPointAndOtherOresNothing()
     {
         Load();
-        GameObject kiln = Object.Instantiate(Prefab("CharcoalKiln"), new Vector3(3, 1, 2), Quaternion.identity);
+        GameObject kiln = Object.Instantiate(Prefab("charcoal_kiln"), new Vector3(3, 1, 2), Quaternion.identity);
         foreach (string name in new[] { "clay", "claywhite" })
         {
             ItemDrop brick = Assert.Single(Smelt(kiln, "item_" + name, 17));
@@ -207,7 +207,7 @@ public class BrickWallsTests : IDisposable
     public void DestroyingThePluginRemovesTheKilnPatch()
     {
         Load();
-        GameObject kiln = Object.Instantiate(Prefab("CharcoalKiln"), new Vector3(), Quaternion.identity);
+        GameObject kiln = Object.Instantiate(Prefab("charcoal_kiln"), new Vector3(), Quaternion.identity);
         plugins.ForEach(plugin => Object.Destroy(plugin.gameObject));
         plugins.Clear();
         Assert.Equal(0, SpawnPostfixes);
