@@ -34,7 +34,7 @@ namespace BrickWalls
 
         private static string CategoryName;
 
-        private readonly Harmony harmony = new Harmony("org.bepinex.plugins.bid.brickwalls");
+        private readonly Harmony harmony = new Harmony(PluginGUID);
         private Dictionary<string, Material> Materials = new Dictionary<string, Material>();
 
         /// <summary>
