@@ -100,23 +100,23 @@ namespace BrickWalls
         /// </summary>
         private void ChangeMaterial(GameObject obj, Material matNew, Material matWorn, Material matBroken)
         {
-            WearNTear nowear = obj.GetComponent<WearNTear>();
+            WearNTear wearNTear = obj.GetComponent<WearNTear>();
             Transform meshparent = obj.transform.Find("new");
             // Points each wear state at its mesh group, so the matching material appears as the
             // piece takes damage.
-            nowear.m_new = meshparent.gameObject;
+            wearNTear.m_new = meshparent.gameObject;
             foreach (MeshRenderer meshrenderer in meshparent.GetComponentsInChildren<MeshRenderer>())
             {
                 meshrenderer.material = matNew;
             }
             meshparent = obj.transform.Find("worn");
-            nowear.m_worn = meshparent.gameObject;
+            wearNTear.m_worn = meshparent.gameObject;
             foreach (MeshRenderer meshrenderer in meshparent.GetComponentsInChildren<MeshRenderer>())
             {
                 meshrenderer.material = matWorn;
             }
             meshparent = obj.transform.Find("broken");
-            nowear.m_broken = meshparent.gameObject;
+            wearNTear.m_broken = meshparent.gameObject;
             foreach (MeshRenderer meshrenderer in meshparent.GetComponentsInChildren<MeshRenderer>())
             {
                 meshrenderer.material = matBroken;
@@ -467,13 +467,13 @@ namespace BrickWalls
             // under different names.
             AssetObject = PrefabManager.Instance.CreateClonedPrefab(asset + "_" + material, AssetObject);
             AssetObject.GetComponent<Piece>().m_name = "$piece_" + asset + "_" + material;
-            WearNTear nowear = AssetObject.GetComponent<WearNTear>();
+            WearNTear wearNTear = AssetObject.GetComponent<WearNTear>();
 
             EffectList.EffectData eClayDestroyedEffect = new EffectList.EffectData();
             eClayDestroyedEffect.m_prefab = vfx_ClayDestroyedClone;
             // Overwrites slot 1 of the destroyed effects, as AddMine does. This requires at least
             // two entries in the list.
-            nowear.m_destroyedEffect.m_effectPrefabs[1] = eClayDestroyedEffect;
+            wearNTear.m_destroyedEffect.m_effectPrefabs[1] = eClayDestroyedEffect;
             ChangeMaterial(AssetObject, GetMaterial("Color_" + material + "_new"), GetMaterial("Color_" + material + "_worn"), GetMaterial("Color_" + material + "_broken"));
             PieceManager.Instance.AddPiece(new CustomPiece(AssetObject, true, new PieceConfig
             {
